@@ -552,6 +552,66 @@ public partial class MainWindow
         await ConnectAsync(product, PickServerKind(product), fixedIp);
     }
 
+    /// 계정을 받아 다이얼한다 — 붙으면 타이머와 접속 기록을 시작하고 true
+    private async Task<bool> ConnectAsync(ProductItem product, string serverKind, FixedIpEntry? fixedIp)
+    {
+        SetState(State.Connecting, fixedIp is null ? $"{product.Name} 접속 중..." : $"고정IP {fixedIp.Ip} 접속 중...");
+        // 추가 계정의 고정IP 는 그 계정의 세션으로 받는다
+        var api = fixedIp is null ? App.Api : ApiFor(fixedIp.OwnerId);
+        UserMessage? failed = null;
+        ApiException? refused = null;
+        try
+        {
+            var account = await api.GetAccountAsync(product.ProductKind, serverKind, fixedIp?.Ip ?? "");
+            _account = account;
+            _connectedProduct = product;
+            _activeApi = api;
+
+            var s = App.Settings;
+            // 자동: 이 서버에서 붙었던 프로토콜을 먼저, 다음으로 SSTP, IKEv2
+            VpnProtocol[] protos = s.Protocol switch
+            {
+                ProtocolMode.Sstp => [VpnProtocol.Sstp],
+                ProtocolMode.L2tp => [VpnProtocol.L2tp],
+                ProtocolMode.Pptp => [VpnProtocol.Pptp],
+                _ => s.GoodProtocolByServer.TryGetValue(account.Server, out var good)
+                     ? new[] { good, VpnProtocol.Sstp, VpnProtocol.Ikev2 }.Distinct().ToArray()
+                     : [VpnProtocol.Sstp, VpnProtocol.Ikev2],
+            };
+            foreach (var proto in protos)
+            {
+                ConnLog($"{product.Name} {account.Server} {account.FixedIp} {proto} 다이얼");
+                var error = await RasService.DialAsync(account.Server, account.UserName, account.Password, proto, s.KoreaOnly);
+                ConnLog(error == 0 ? "연결됨" : $"실패 {error}");
+                if (error != 0)
+                {
+                    failed = new UserMessage($"VPN 에 접속하지 못했습니다 (오류 {error})", "잠시 후 다시 시도하거나 다른 서버를 골라 주세요.");
+                    continue;
+                }
+
+                if (s.Protocol == ProtocolMode.Auto) { s.GoodProtocolByServer[account.Server] = proto; s.Save(); }
+                _connectedAt = DateTime.Now;
+                ProtoText.Text = proto == VpnProtocol.Ikev2 ? "IKEv2" : proto.ToString().ToUpperInvariant();
+                MarkLive(fixedIp);
+                SetState(State.Connected, $"{product.Name} · {(fixedIp?.Ip ?? account.Server)}");
+                _statusTimer.Start();
+                _clockTimer.Start();
+                var minutes = fixedIp is null ? s.AutoChangeMinutes : s.FixedAutoChangeMinutes;
+                if (minutes > 0) { _autoChangeTimer.Interval = TimeSpan.FromMinutes(minutes); _autoChangeTimer.Start(); }
+                // 접속 기록 — 끝은 SafeReturnAsync 가 보낸다
+                try { await api.AccessLogAsync(true, fixedIp?.Ip ?? account.Server, product.Name.Replace(" ", ""), _originIp); } catch { }
+                return true;
+            }
+        }
+        catch (ApiException ex) { refused = ex; }
+        catch (Exception ex) { failed = Messages.Network(ex); }
+
+        await SafeReturnAsync(error: true);
+        SetState(State.Idle, "");
+        if (refused is not null) HandleApiError(refused); else Show(failed!);
+        return false;
+    }
+
     private async Task DisconnectAsync(bool userRequested)
     {
         StopConnectedTimers();
@@ -932,6 +992,7 @@ public partial class MainWindow
                 StatusText.Foreground = (Brush)FindResource("Ok");
                 StatusDot.Fill = (Brush)FindResource("Ok");
                 ElapsedText.Text = "00:00:00";
+                StatusLine.Text = detail;
                 ConnectButton.Content = "접속 끊기";
                 ConnectButton.Style = (Style)FindResource("StopButton");
                 ConnectButton.IsEnabled = true;
