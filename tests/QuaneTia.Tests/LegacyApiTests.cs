@@ -27,11 +27,11 @@ public class LegacyApiTests
         var ex = await Assert.ThrowsAsync<ApiException>(() => new LegacyApi().LoginAsync(TestServer.NewMember(), "wrong"));
         Assert.Contains("비밀번호", Messages.FromApi(ex).Title);
 
-        var down = await Assert.ThrowsAsync<HttpRequestException>(() => TestServer.DownApi().LoginAsync("a", "b"));
+        var down = await Assert.ThrowsAsync<HttpRequestException>(() => TestServer.WhileDown(() => new LegacyApi()).LoginAsync("a", "b"));
         Assert.Equal("서버에 연결할 수 없습니다", Messages.Network(down).Title);
         // Awaited unguarded by MainWindow: an unreachable server gives empty results
-        Assert.Equal("", await TestServer.DownApi().GetPublicIpAsync());
-        Assert.Empty(await TestServer.DownApi().GetNoticesAsync());
+        Assert.Equal("", await TestServer.WhileDown(() => new LegacyApi()).GetPublicIpAsync());
+        Assert.Empty(await TestServer.WhileDown(() => new LegacyApi()).GetNoticesAsync());
     }
 
     [Fact]

@@ -25,12 +25,12 @@ internal static class TestServer
         return id;
     }
 
-    /// A LegacyApi made while QUANETIA_SERVER points at a port where nothing listens.
-    public static LegacyApi DownApi()
+    /// What make returns, made while QUANETIA_SERVER points at a port where nothing listens.
+    public static T WhileDown<T>(Func<T> make)
     {
         var old = Environment.GetEnvironmentVariable("QUANETIA_SERVER");
         Environment.SetEnvironmentVariable("QUANETIA_SERVER", "http://127.0.0.1:9/");
-        try { return new LegacyApi(); }
+        try { return make(); }
         finally { Environment.SetEnvironmentVariable("QUANETIA_SERVER", old); }
     }
 }

@@ -27,11 +27,8 @@ public class UpdaterTests
     [Fact]
     public async Task An_unreachable_server_gives_none_and_a_failed_download_false()
     {
-        var old = Environment.GetEnvironmentVariable("QUANETIA_SERVER");
-        Environment.SetEnvironmentVariable("QUANETIA_SERVER", "http://127.0.0.1:9/");
-        try { Assert.Null(await Updater.CheckAsync()); }
-        finally { Environment.SetEnvironmentVariable("QUANETIA_SERVER", old); }
+        Assert.Null(await TestServer.WhileDown(Updater.CheckAsync));
 
-        Assert.False(await Updater.DownloadAndApplyAsync(new("9.0.0", "", old + "download/missing.exe"), new Progress<int>()));
+        Assert.False(await Updater.DownloadAndApplyAsync(new("9.0.0", "", LegacyApi.Server + "download/missing.exe"), new Progress<int>()));
     }
 }
