@@ -74,7 +74,7 @@ public sealed class ProviderServer
 
     public Task StopAsync() => _app!.StopAsync();
 
-    private static IResult Ok(object? extra = null) => extra is null ? Results.Json(new { code = 0 }) : Results.Json(extra);
+    private static IResult Ok() => Results.Json(new { code = 0 });
     private static IResult Refuse(int code, string msg) => Results.Json(new { code, msg });
 
     private IResult Handle(string name, Func<string, string> f, string caller)
@@ -91,11 +91,11 @@ public sealed class ProviderServer
                 }
                 var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                 _sessions[key] = f("id");
-                return Ok(new { code = 0, authKey = key, totalCash = 0, productActive = m.Active, remainDays = m.Days });
+                return Results.Json(new { code = 0, authKey = key, totalCash = 0, productActive = m.Active, remainDays = m.Days });
             case "ip":
-                return Ok(new { code = 0, ip = caller });
+                return Results.Json(new { code = 0, ip = caller });
             case "notices":
-                return Ok(new { code = 0, notices = _notices.Select(u => new { url = u }) });
+                return Results.Json(new { code = 0, notices = _notices.Select(u => new { url = u }) });
         }
 
         if (!_sessions.TryGetValue(f("authKey"), out var id))
@@ -109,7 +109,7 @@ public sealed class ProviderServer
             case "keepalive":
                 return Ok();
             case "fixedips":
-                return Ok(new { code = 0, list = member.Fixed.Select(x => new { ip = x.Ip, applyType = x.ApplyType, endDate = x.End.ToString("yyyy-MM-dd HH:mm") }) });
+                return Results.Json(new { code = 0, list = member.Fixed.Select(x => new { ip = x.Ip, applyType = x.ApplyType, endDate = x.End.ToString("yyyy-MM-dd HH:mm") }) });
             case "account":
                 return Account(id, member, f("serverKind"), f("fixedIp"));
             case "return":
@@ -151,6 +151,6 @@ public sealed class ProviderServer
             fixedIp = "";
         }
         _busy[vpnId] = id;
-        return Ok(new { code = 0, vpnId, server = serverKind + ".vpn.localhost", user = vpnId, pass = Convert.ToHexString(RandomNumberGenerator.GetBytes(6)), fixedIp });
+        return Results.Json(new { code = 0, vpnId, server = serverKind + ".vpn.localhost", user = vpnId, pass = Convert.ToHexString(RandomNumberGenerator.GetBytes(6)), fixedIp });
     }
 }
