@@ -75,6 +75,9 @@ public partial class LoginWindow : Window
 
     private async Task TryLoginAsync()
     {
+        // A disabled button means a login or the startup update is running, and a closed window
+        // has logged in already: Enter and the automatic login stop here too.
+        if (!LoginButton.IsEnabled || !IsVisible) return;
         // Only the ID is trimmed; spaces in the password are kept as typed.
         var id = IdBox.Text.Trim();
         var pw = PwBox.Password;
@@ -84,8 +87,7 @@ public partial class LoginWindow : Window
             return;
         }
 
-        // Disabling the button blocks a second login while this one is running. Enter in the
-        // password box still calls TryLoginAsync.
+        // Disabling the button blocks a second login while this one is running.
         LoginButton.IsEnabled = false;
         LoginButton.Content = "로그인 중...";
         MsgBox.Visibility = Visibility.Collapsed;

@@ -67,7 +67,7 @@ public partial class MainWindow
     private DateTime _connectedAt;
     private int _sequenceIndex;
     private int _reconnectTries;
-    private bool _exit, _closed;
+    private bool _exit, _closed, _trayExit;
     private string? _msgUrl;
     private readonly bool _autoConnect;
     private readonly Dictionary<string, LegacyApi> _extraApis = new();
@@ -128,7 +128,7 @@ public partial class MainWindow
 
         _statusTimer.Tick += StatusTimer_Tick;
         _keepAliveTimer.Tick += KeepAliveTimer_Tick;
-        _clockTimer.Tick += (_, __) => { if (_state == State.Connected) ElapsedText.Text = (DateTime.Now - _connectedAt).ToString(@"hh\:mm\:ss"); };
+        _clockTimer.Tick += (_, __) => { if (_state == State.Connected) { var t = DateTime.Now - _connectedAt; ElapsedText.Text = $@"{(int)t.TotalHours:00}:{t:mm\:ss}"; } };
         _autoChangeTimer.Tick += async (_, __) => { if (_state == State.Connected && CanChangeIp(_connectedProduct)) await ChangeIpAsync(); };
         _keepAliveTimer.Start();
         _updateTimer.Tick += async (_, __) => await BackgroundUpdateAsync();
@@ -395,7 +395,7 @@ public partial class MainWindow
     {
         var all = new List<FixedIpEntry>();
         try { all.AddRange(await App.Api.GetFixedIpListAsync()); }
-        catch (ApiException ex) { if (ex.Code == 100) { HandleApiError(ex); return; } }
+        catch (ApiException ex) { HandleApiError(ex); if (ex.Code == 100) return; }
         catch (Exception ex) { Show(Messages.Network(ex)); }
 
         // Extra accounts are logged in once per session. LogoutExtrasAsync clears the flag. An
@@ -822,9 +822,9 @@ public partial class MainWindow
         _tray.BalloonTipClicked += (_, __) => RestoreFromTray();
         var menu = new WF.ContextMenuStrip();
         menu.Items.Add("열기", null, (_, __) => RestoreFromTray());
-        // Setting _exit first makes Window_Closing return at once. The close then skips the
-        // disconnect and logout steps there.
-        menu.Items.Add("종료", null, (_, __) => { _exit = true; Close(); });
+        // _trayExit skips only the send-to-tray step, so Window_Closing still disconnects and
+        // logs out.
+        menu.Items.Add("종료", null, (_, __) => { _trayExit = true; Close(); });
         _tray.ContextMenuStrip = menu;
     }
 
@@ -917,18 +917,18 @@ public partial class MainWindow
     {
         _closed = true;
         _expiryTimer.Stop();
+        _updateTimer.Stop();
         DisposeTray();
         base.OnClosed(e);
     }
 
     private async void Window_Closing(object? sender, CancelEventArgs e)
     {
-        // Covers logout, forced logout, tray exit, update, and the second pass after cleanup
-        // below.
+        // Covers logout, forced logout, update, and the second pass after cleanup below.
         if (_exit) return;                                 // 로그아웃 경로의 마지막 Close
 
         // 닫기 버튼 = 트레이로 보낸다. 완전히 끝내려면 로그아웃·트레이의 종료를 쓴다
-        if (App.Settings.CloseToTray && CloseToTrayCheck.IsChecked == true)
+        if (!_trayExit && App.Settings.CloseToTray && CloseToTrayCheck.IsChecked == true)
         {
             e.Cancel = true;
             Hide();
