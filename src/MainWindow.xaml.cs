@@ -1,4 +1,3 @@
-using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -280,10 +279,8 @@ public partial class MainWindow
     // ══ 설정 화면 ══════════════════════════════════════════════════
     private void ShowPanel(UIElement panel)
     {
-        // The casts make both sides UIElement, so this is a plain reference comparison between the
-        // two panels.
-        MainPanel.Visibility = panel == (UIElement)MainPanel ? Visibility.Visible : Visibility.Collapsed;
-        SettingsPanel.Visibility = panel == (UIElement)SettingsPanel ? Visibility.Visible : Visibility.Collapsed;
+        MainPanel.Visibility = panel == MainPanel ? Visibility.Visible : Visibility.Collapsed;
+        SettingsPanel.Visibility = panel == SettingsPanel ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void Setting_Changed(object sender, RoutedEventArgs e)
@@ -654,7 +651,7 @@ public partial class MainWindow
     {
         // Items holds only what RebindFixedList showed, so rotation never leaves the current
         // product's filtered list.
-        var list = ((IEnumerable)FixedIpList.Items).Cast<FixedIpEntry>().ToList();
+        var list = FixedIpList.Items.Cast<FixedIpEntry>().ToList();
         if (list.Count < 2) return;
         var i = list.FindIndex(f => f.Live);
         int next;
