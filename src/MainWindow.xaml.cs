@@ -2,8 +2,9 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using Wpfui = System.Windows.Controls;
+using Controls = System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using Brush = System.Windows.Media.Brush;
 using WF = System.Windows.Forms;
 
@@ -44,20 +45,20 @@ public partial class MainWindow
     /// <summary>
     /// Connection health is polled every 4 seconds while connected.
     /// </summary>
-    private readonly System.Windows.Threading.DispatcherTimer _statusTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+    private readonly DispatcherTimer _statusTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
     /// <summary>
     /// The session keep-alive runs the whole time the window is open, connected or not.
     /// </summary>
-    private readonly System.Windows.Threading.DispatcherTimer _keepAliveTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(3) };
-    private readonly System.Windows.Threading.DispatcherTimer _clockTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+    private readonly DispatcherTimer _keepAliveTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(3) };
+    private readonly DispatcherTimer _clockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
     /// <summary>
     /// The interval is set when a connection starts, from the chosen minutes.
     /// </summary>
-    private readonly System.Windows.Threading.DispatcherTimer _autoChangeTimer = new();
-    private readonly System.Windows.Threading.DispatcherTimer _updateTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromHours(6) };
-    private readonly System.Windows.Threading.DispatcherTimer _expiryTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(30) };
+    private readonly DispatcherTimer _autoChangeTimer = new();
+    private readonly DispatcherTimer _updateTimer = new DispatcherTimer { Interval = TimeSpan.FromHours(6) };
+    private readonly DispatcherTimer _expiryTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(30) };
     private System.Drawing.Icon? _iconOff, _iconOn;
-    private readonly WF.NotifyIcon _tray = new() { };
+    private readonly WF.NotifyIcon _tray = new();
     private State _state = State.Idle;
     private VpnAccount? _account;
     private ProductItem? _connectedProduct;
@@ -76,7 +77,7 @@ public partial class MainWindow
     /// </summary>
     private LegacyApi ApiFor(string ownerId) => ownerId.Length > 0 && _extraApis.TryGetValue(ownerId, out var a) ? a : App.Api;
     private LegacyApi _activeApi = App.Api;      // 지금 연결에 쓴 계정 — 안전반환 때도 이 계정을 써야 한다
-    private readonly Dictionary<ProductItem, Wpfui.RadioButton> _tabs = new();
+    private readonly Dictionary<ProductItem, Controls.RadioButton> _tabs = new();
     private ProductItem? _currentProduct;
     private bool _expiryCheckedOnce;
     private Updater.Info? _update;
@@ -341,7 +342,7 @@ public partial class MainWindow
         _tabs.Clear();
         foreach (var p in _products)
         {
-            var tab = new Wpfui.RadioButton { Content = p.Name, GroupName = "prod", Style = (Style)FindResource("TabRadio"), Tag = p };
+            var tab = new Controls.RadioButton { Content = p.Name, GroupName = "prod", Style = (Style)FindResource("TabRadio"), Tag = p };
             tab.Checked += ProductTab_Checked;
             ProductTabPanel.Children.Add(tab);
             _tabs[p] = tab;
@@ -358,7 +359,7 @@ public partial class MainWindow
 
     private async void ProductTab_Checked(object sender, RoutedEventArgs e)
     {
-        if (sender is not Wpfui.RadioButton rb || rb.Tag is not ProductItem p) return;
+        if (sender is not Controls.RadioButton rb || rb.Tag is not ProductItem p) return;
         _currentProduct = p;
         _currentProductKind = p.ProductKind;
         DynamicPanel.Visibility = p.CanChooseServer ? Visibility.Visible : Visibility.Collapsed;
@@ -453,7 +454,7 @@ public partial class MainWindow
         }
     }
 
-    private void FixedIpList_SelectionChanged(object sender, Wpfui.SelectionChangedEventArgs e)
+    private void FixedIpList_SelectionChanged(object sender, Controls.SelectionChangedEventArgs e)
     {
         if (FixedIpList.SelectedItem is FixedIpEntry f)
         {
@@ -640,7 +641,7 @@ public partial class MainWindow
     private bool CanChangeIp(ProductItem? p)
         => p is not null && (p.CanChooseServer || (p.IsFixedIp && FixedIpList.Items.Count >= 2));
 
-    private void FixedAutoChange_Changed(object sender, Wpfui.SelectionChangedEventArgs e)
+    private void FixedAutoChange_Changed(object sender, Controls.SelectionChangedEventArgs e)
     {
         // 재시작한 뒤에도 자동변경이 유지되게 한다
         if (_ready) SaveChoices();
